@@ -96,7 +96,7 @@ public class StoreTests : IAsyncLifetime
         await Store("01");
         await Store("02");
         var counted=new List<string>();
-        using var listener=new MeterListener{InstrumentPublished=(instrument,l)=>{if(instrument.Meter.Name=="opencertserver.data.postgresql")l.EnableMeasurementEvents(instrument);}};
+        using var listener=new MeterListener{InstrumentPublished=(instrument,meterListener)=>{if(instrument.Meter.Name=="opencertserver.data.postgresql")meterListener.EnableMeasurementEvents(instrument);}};
         listener.SetMeasurementEventCallback<long>((instrument,_,tags,_)=>counted.Add(instrument.Name.Split('.')[^1]+" "+tags[0].Value));
         listener.Start();
         await Page(null,0,10,false);
