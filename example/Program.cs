@@ -32,7 +32,7 @@ Console.WriteLine($"revoked unknown: {await store.RevokeCertificateAsync(db,"unk
 
 foreach(var revokedOnly in new[]{false,true})
 {
-    Console.WriteLine(revokedOnly?"first page, revoked with no profile:":"first page:");
+    Console.WriteLine(revokedOnly?"first page, revoked with no profile:":"first page, no profile:");
     await foreach(var certificate in store.ReadCertificatePage(db,null,0,10,revokedOnly,default))
         Console.WriteLine($"  {certificate.SerialNumber} {certificate.RevocationReason} {certificate.RevocationDate}");
 }

@@ -56,12 +56,11 @@ public sealed class PostgreSqlStoreProvider : IRelationalStoreProvider
         try
         {
             await using var command=context.Database.GetDbConnection().CreateCommand();
-            // Only the revoked-only filter binds @profile; IS NOT DISTINCT FROM makes a null
-            // profile match rows whose ProfileName is null, which a plain equality would never
-            // match.
-            command.CommandText="SELECT \"SerialNumber\", \"DistinguishedName\", \"Issuer\", \"NotBefore\", \"NotAfter\",\n       \"Thumbprint\", \"RevocationReason\", \"RevocationDate\" FROM \"Certificates\""+(revokedOnly?" WHERE \"RevocationReason\" IS NOT NULL AND \"ProfileName\" IS NOT DISTINCT FROM @profile":"")+" ORDER BY \"SerialNumber\" LIMIT @size OFFSET @offset";
+            // IS NOT DISTINCT FROM makes a null profile match rows whose ProfileName is null,
+            // which a plain equality would never match.
+            command.CommandText="SELECT \"SerialNumber\", \"DistinguishedName\", \"Issuer\", \"NotBefore\", \"NotAfter\",\n       \"Thumbprint\", \"RevocationReason\", \"RevocationDate\" FROM \"Certificates\" WHERE \"ProfileName\" IS NOT DISTINCT FROM @profile"+(revokedOnly?" AND \"RevocationReason\" IS NOT NULL":"")+" ORDER BY \"SerialNumber\" LIMIT @size OFFSET @offset";
             // The explicit string type lets the parameter be typed even when the value is DBNull.
-            if(revokedOnly) {var profile=command.CreateParameter();profile.ParameterName="profile";profile.DbType=System.Data.DbType.String;profile.Value=profileName??(object)DBNull.Value;command.Parameters.Add(profile);}
+            var profile=command.CreateParameter();profile.ParameterName="profile";profile.DbType=System.Data.DbType.String;profile.Value=profileName??(object)DBNull.Value;command.Parameters.Add(profile);
             var size=command.CreateParameter();size.ParameterName="size";size.Value=pageSize;command.Parameters.Add(size);
             // Page is zero-based; page 3 with size 50 skips 150 rows. The checked multiply throws
             // OverflowException instead of wrapping to a negative offset.

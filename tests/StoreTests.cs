@@ -72,11 +72,11 @@ public class StoreTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task PagesAreOrderedBySerialAndFilterRevokedByProfile()
+    public async Task PagesAreOrderedBySerialAndFilteredByProfile()
     {
         foreach(var (serialNumber,profileName) in new[]{("03","a"),("00",null),("02",null),("01","a"),("04",null)})await Store(serialNumber,profileName);
         foreach(var serialNumber in new[]{"01","02","03"})await _store.RevokeCertificateAsync(_db,serialNumber,X509RevocationReason.Unspecified,default);
-        Assert.Equal(["02","03"],await Page("a",1,2,false));
+        Assert.Equal(["04"],await Page(null,1,2,false));
         Assert.Equal(["01","03"],await Page("a",0,10,true));
         Assert.Equal(["02"],await Page(null,0,10,true));
         await Assert.ThrowsAsync<OverflowException>(()=>Page(null,int.MaxValue,2,false));
