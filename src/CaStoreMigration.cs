@@ -1,4 +1,3 @@
-using OpenCertServer.Data;
 using Microsoft.EntityFrameworkCore;
 using System.Diagnostics.CodeAnalysis;
 namespace OpenCertServer.Data.PostgreSql;

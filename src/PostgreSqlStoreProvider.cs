@@ -1,10 +1,8 @@
 using OpenCertServer.Ca.Utils.Ca;
 using OpenCertServer.Acme.Abstractions.Model;
-using System.Data.Common;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 using Npgsql;
 
 namespace OpenCertServer.Data.PostgreSql;
